@@ -38,9 +38,7 @@ namespace SollaVio.Stubs
     private static void serveHttp(HttpListenerContext context)
     {
       String body = new StreamReader(context.Request.InputStream).ReadToEnd();
-      byte[] requestBytes = Convert.FromBase64String(body.Substring("formatted-request=".Length));
-      String request = Encoding.UTF8.GetString(requestBytes, 74, Convert.ToInt32(Encoding.ASCII.GetString(requestBytes, 64, 10)));
-      byte[] replyBytes = frameReply(request);
+      byte[] replyBytes = frameReply(readRequest(new MemoryStream(Convert.FromBase64String(body.Substring("formatted-request=".Length)))));
       context.Response.OutputStream.Write(replyBytes, 0, replyBytes.Length);
       context.Response.Close();
     }
@@ -55,9 +53,7 @@ namespace SollaVio.Stubs
           try
           {
             sslStream.AuthenticateAsServer(certificate, false, SslProtocols.Tls12, false);
-            BinaryReader reader = new BinaryReader(sslStream);
-            byte[] header = reader.ReadBytes(74);
-            byte[] replyBytes = frameReply(Encoding.UTF8.GetString(reader.ReadBytes(Convert.ToInt32(Encoding.ASCII.GetString(header, 64, 10)))));
+            byte[] replyBytes = frameReply(readRequest(sslStream));
             sslStream.Write(replyBytes, 0, replyBytes.Length);
           }
           catch (Exception)
@@ -69,6 +65,13 @@ namespace SollaVio.Stubs
     }
 
     // Framing: 64 zero bytes, 10 ASCII digits giving the byte length of the UTF-8 text, then the text.
+    private static String readRequest(Stream requestStream)
+    {
+      BinaryReader reader = new BinaryReader(requestStream);
+      byte[] header = reader.ReadBytes(74);
+      return Encoding.UTF8.GetString(reader.ReadBytes(Convert.ToInt32(Encoding.ASCII.GetString(header, 64, 10))));
+    }
+
     private static byte[] frameReply(String request)
     {
       byte[] replyBytes = Encoding.UTF8.GetBytes(SollaVioReply.Reply(request).OuterXml);

@@ -39,7 +39,11 @@ namespace SollaVio.WelbeTro.Tests
     [Fact]
     public void SollaVioXML_HTTPAnswersEachCommand()
     {
-      Assert.Equal(twoCommandsResponse, welbeTro.SollaVioXML_HTTP("http://localhost:" + SollaVioServerFixture.HttpPort + "/", twoCommandsRequest));
+      // Three calls to one server: the third waits for a free connection unless the first two gave theirs back
+      for (int i = 0; i < 3; i++)
+      {
+        Assert.Equal(twoCommandsResponse, welbeTro.SollaVioXML_HTTP("http://localhost:" + SollaVioServerFixture.HttpPort + "/", twoCommandsRequest));
+      }
     }
 
     [Fact]

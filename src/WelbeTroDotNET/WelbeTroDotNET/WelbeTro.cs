@@ -440,6 +440,7 @@ namespace SollaVio.WelbeTro
         {
           responseText = getXMLErrorResponse("Received invalid response from server: " + e.Message);
         }
+        responseObj.Close();
       }
       catch (Exception e)
       {

@@ -79,28 +79,28 @@ namespace SollaVio.WelbeTro
           }
           else
           {
-            String installDirectory2 = "";
-            Microsoft.Win32.RegistryKey sollaVioKey2 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\SollaVio\\Program Files");
-            if (sollaVioKey2 == null)
+            String installDirectory = "";
+            Microsoft.Win32.RegistryKey sollaVioKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\SollaVio\\Program Files");
+            if (sollaVioKey == null)
             {
-              sollaVioKey2 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\Wow6432Node\\SollaVio\\Program Files");
+              sollaVioKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\Wow6432Node\\SollaVio\\Program Files");
             }
 
-            if (sollaVioKey2 != null)
+            if (sollaVioKey != null)
             {
-              Object v = sollaVioKey2.GetValue("Install Directory");
+              Object v = sollaVioKey.GetValue("Install Directory");
               if (v != null)
               {
-                installDirectory2 = v.ToString();
+                installDirectory = v.ToString();
               }
             }
 
-            if (installDirectory2 != null && installDirectory2.Length > 0)
+            if (installDirectory != null && installDirectory.Length > 0)
             {
-              if (File.Exists(installDirectory2 + "\\WelbeTroRedirect.exe") ||
-                  File.Exists(installDirectory2 + "\\Tekla.EPM.API.Redirect.exe"))
+              if (File.Exists(installDirectory + "\\WelbeTroRedirect.exe") ||
+                  File.Exists(installDirectory + "\\Tekla.EPM.API.Redirect.exe"))
               {
-                dirName = installDirectory2;
+                dirName = installDirectory;
               }
             }
 
@@ -159,7 +159,7 @@ namespace SollaVio.WelbeTro
           waitingForServerReady = true;
         }
         Boolean serverMissingReady = true;
-        for (int tmScl = 0; (serverMissingReady == true) && (tmScl < 60000); tmScl +=10 )
+        for (int waitedMilliseconds = 0; (serverMissingReady == true) && (waitedMilliseconds < 60000); waitedMilliseconds += 10)
         {
           lock (threadLock)
           {

@@ -59,11 +59,9 @@ namespace SollaVio.WelbeTro
             return;
           }
 
-          Guid id1 = Guid.NewGuid();
-          clientPipeName = id1.ToString();
+          clientPipeName = Guid.NewGuid().ToString();
           serverReceivedReady = false;
-          Guid id2 = Guid.NewGuid();
-          serverPipeName = id2.ToString();
+          serverPipeName = Guid.NewGuid().ToString();
           serverPipe = new NamedPipeServerStream(serverPipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
           if (serverPipeThread == null)
           {

@@ -381,14 +381,14 @@ namespace SollaVio.WelbeTro
       try
       {
         WebClient webClient = new WebClient();
-        byte[] rowRequestBytes = System.Text.Encoding.UTF8.GetBytes(xmlRequest);
-        byte[] requestBytes = new byte[rowRequestBytes.Length + 74];
+        byte[] rawRequestBytes = System.Text.Encoding.UTF8.GetBytes(xmlRequest);
+        byte[] requestBytes = new byte[rawRequestBytes.Length + 74];
         for (int i = 0; i < 64; i++)
         {
           requestBytes[i] = 0;
         }
 
-        int allRequestLength = rowRequestBytes.Length;
+        int allRequestLength = rawRequestBytes.Length;
         for (int i = 9; i >= 0; i--)
         {
           int remainder = allRequestLength % 10;
@@ -396,9 +396,9 @@ namespace SollaVio.WelbeTro
           requestBytes[64 + i] = (byte)(48 + remainder);
         }
 
-        for (int i = 0; i < rowRequestBytes.Length; i++)
+        for (int i = 0; i < rawRequestBytes.Length; i++)
         {
-          requestBytes[74 + i] = rowRequestBytes[i];
+          requestBytes[74 + i] = rawRequestBytes[i];
         }
 
         String b64String = "formatted-request=" + Convert.ToBase64String(requestBytes);
@@ -464,14 +464,14 @@ namespace SollaVio.WelbeTro
         SslStream sslStream = new SslStream(client.GetStream(), false, new RemoteCertificateValidationCallback(validateServerCertificate));
         sslStream.AuthenticateAsClient(ipAddress, null, SslProtocols.Tls12, false);
 
-        byte[] rowRequestBytes = System.Text.Encoding.UTF8.GetBytes(xmlRequest);
-        byte[] requestBytes = new byte[rowRequestBytes.Length + 74];
+        byte[] rawRequestBytes = System.Text.Encoding.UTF8.GetBytes(xmlRequest);
+        byte[] requestBytes = new byte[rawRequestBytes.Length + 74];
         for (int i = 0; i < 64; i++)
         {
           requestBytes[i] = 0;
         }
 
-        int allRequestLength = rowRequestBytes.Length;
+        int allRequestLength = rawRequestBytes.Length;
         for (int i = 9; i >= 0; i--)
         {
           int remainder = allRequestLength % 10;
@@ -479,9 +479,9 @@ namespace SollaVio.WelbeTro
           requestBytes[64 + i] = (byte)(48 + remainder);
         }
 
-        for (int i = 0; i < rowRequestBytes.Length; i++)
+        for (int i = 0; i < rawRequestBytes.Length; i++)
         {
-          requestBytes[74 + i] = rowRequestBytes[i];
+          requestBytes[74 + i] = rawRequestBytes[i];
         }
 
         sslStream.Write(requestBytes, 0, requestBytes.Length);

@@ -380,7 +380,6 @@ namespace SollaVio.WelbeTro
 
       try
       {
-        WebClient webClient = new WebClient();
         byte[] rawRequestBytes = System.Text.Encoding.UTF8.GetBytes(xmlRequest);
         byte[] requestBytes = new byte[rawRequestBytes.Length + 74];
         for (int i = 0; i < 64; i++)

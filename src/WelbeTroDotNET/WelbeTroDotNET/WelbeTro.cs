@@ -578,9 +578,9 @@ namespace SollaVio.WelbeTro
     {
       byte[] outBuffer = streamEncoding.GetBytes(outString);
       Int32 len = outBuffer.Length;
-      byte[] headerLength = new byte[4];
+      byte[] headerLength = new byte[headerIntBytes];
 
-      for (int i = 3; i >= 0; i--)
+      for (int i = headerIntBytes - 1; i >= 0; i--)
       {
         headerLength[i] = (byte)(len % 256);
         len = len / 256;

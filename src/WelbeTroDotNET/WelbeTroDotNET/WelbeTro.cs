@@ -555,16 +555,16 @@ namespace SollaVio.WelbeTro
       {
         byte[] inBuffer = new byte[headerMessageLength];
         byte[] messageBuffer = new byte[headerMessageLength];
-        Int32 numberStringReadSoFar = 0;
-        Int32 numberInStringCurrentlyRead;
+        Int32 messageBytesReadSoFar = 0;
+        Int32 messageBytesCurrentlyRead;
         do
         {
-          numberInStringCurrentlyRead = ioStream.Read(messageBuffer, 0, headerMessageLength - numberStringReadSoFar);
-          for (int i = 0; i < numberInStringCurrentlyRead; i++)
+          messageBytesCurrentlyRead = ioStream.Read(messageBuffer, 0, headerMessageLength - messageBytesReadSoFar);
+          for (int i = 0; i < messageBytesCurrentlyRead; i++)
           {
-            inBuffer[numberStringReadSoFar++] = messageBuffer[i];
+            inBuffer[messageBytesReadSoFar++] = messageBuffer[i];
           }
-        } while ((numberInStringCurrentlyRead > 0) && (numberStringReadSoFar < headerMessageLength));
+        } while ((messageBytesCurrentlyRead > 0) && (messageBytesReadSoFar < headerMessageLength));
 
         return streamEncoding.GetString(inBuffer);
       }
